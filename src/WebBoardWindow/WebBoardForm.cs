@@ -38,7 +38,7 @@ namespace WebBoardWindow
 
         private ChromiumWebBrowser webCom;
         private bool canClose;
-        private string schoolUrl;
+        internal string schoolUrl;
         public static ArrayList inputChangeCodeList = new ArrayList();
         public static ArrayList inputChangeCodeStrList = new ArrayList();
         private bool isPreventKey;
@@ -254,7 +254,7 @@ namespace WebBoardWindow
             }
 
             // 浏览器设置
-            webCom = new ChromiumWebBrowser(url);
+            webCom = new ChromiumWebBrowser(schoolUrl);
             webCom.BackColor = SystemColors.Control;
             webCom.JavascriptObjectRepository.Settings.LegacyBindingEnabled = true;
 
@@ -715,7 +715,7 @@ namespace WebBoardWindow
                 }
                 else
                 {
-                    string folderPath = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "\\webboard";
+                    string folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "webboard");
                     DateTime nowTime = DateTime.Now;
                     string dt = nowTime.ToString("yyyy-MM-dd HH.mm.ss");
                     string filename = "screenshot_" + dt + ".jpg";
