@@ -5,7 +5,6 @@ namespace CefSharp
 {
     using System;
     using System.Collections.Concurrent;
-    using System.Collections.Generic;
 
     public static class Cef
     {

@@ -28,7 +28,7 @@ namespace CefSharp.WinForms
             engine.Execute("var window = this;");
             ContextMenuStrip = new ContextMenuStrip();
             ContextMenuStrip.Opening += ContextMenuStrip_Opening;
-            page.ContextMenu = null;
+            page.ContextMenu = null; // Mono's TextBox has a menu of its own
             page.ContextMenuStrip = ContextMenuStrip;
             Controls.Add(page);
             Load(address);
@@ -66,8 +66,9 @@ namespace CefSharp.WinForms
             }
             catch (Exception e)
             {
-                Write(e.GetBaseException().Message);
-                return e.GetBaseException().Message;
+                string error = e.GetBaseException().Message;
+                Write(error);
+                return error;
             }
         }
 
