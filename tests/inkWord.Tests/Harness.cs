@@ -79,14 +79,14 @@ namespace inkWord.Tests
             }
         }
 
-        // Answers the MessageForms that show next, in turn, and gives their messages.
+        // Answers the MessageForms that show next with their OK or Cancel button, in turn, and gives their messages.
         public static List<string> Answer(params DialogResult[] results)
         {
             List<string> messages = new List<string>();
             OnDialog(f => f is MessageForm, f =>
             {
                 messages.Add(f.Controls.OfType<Label>().Single().Text);
-                f.DialogResult = results[messages.Count - 1];
+                ((Button)(results[messages.Count - 1] == DialogResult.OK ? f.AcceptButton : f.CancelButton)).PerformClick();
             }, results.Length);
             return messages;
         }
