@@ -35,12 +35,10 @@ static char *read_all(const char *path)
     return text;
 }
 
-/* Gives the line's key length where the line is "key=...", else 0; sets *header for a [section] line. */
-static size_t parse(const char *line, size_t length, int *header)
+static int is_key(const char *line, size_t length, const char *key)
 {
-    const char *equals = memchr(line, '=', length);
-    *header = length > 0 && line[0] == '[';
-    return equals && !*header ? (size_t)(equals - line) : 0;
+    size_t key_length = strlen(key);
+    return length > key_length && line[key_length] == '=' && strncasecmp(line, key, key_length) == 0;
 }
 
 static int is_section(const char *line, size_t length, const char *section)
@@ -53,14 +51,14 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
     char *text = read_all(path), *line = text;
     const char *value = def ? def : "";
     size_t value_length = strlen(value);
-    int in_section = 0, header, length;
+    int in_section = 0, length;
     while (*line) {
-        size_t line_length = strcspn(line, "\r\n"), key_length = parse(line, line_length, &header);
-        if (header)
+        size_t line_length = strcspn(line, "\r\n");
+        if (line[0] == '[')
             in_section = is_section(line, line_length, section);
-        else if (in_section && key_length == strlen(key) && strncasecmp(line, key, key_length) == 0) {
-            value = line + key_length + 1;
-            value_length = line_length - key_length - 1;
+        else if (in_section && is_key(line, line_length, key)) {
+            value = line + strlen(key) + 1;
+            value_length = line_length - strlen(key) - 1;
             break;
         }
         line += line_length;
@@ -78,7 +76,7 @@ int GetPrivateProfileString(const char *section, const char *key, const char *de
 long WritePrivateProfileString(const char *section, const char *key, const char *value, const char *path)
 {
     char *text = read_all(path), *line = text, *name = unix_path(path);
-    int in_section = 0, done = 0, header;
+    int in_section = 0, done = 0;
     FILE *file = fopen(name, "wb");
     free(name);
     if (!file) {
@@ -86,14 +84,14 @@ long WritePrivateProfileString(const char *section, const char *key, const char 
         return 0;
     }
     while (*line) {
-        size_t line_length = strcspn(line, "\r\n"), key_length = parse(line, line_length, &header);
-        if (header) {
+        size_t line_length = strcspn(line, "\r\n");
+        if (line[0] == '[') {
             if (in_section && !done) {
                 fprintf(file, "%s=%s\r\n", key, value);
                 done = 1;
             }
             in_section = is_section(line, line_length, section);
-        } else if (in_section && !done && key_length == strlen(key) && strncasecmp(line, key, key_length) == 0) {
+        } else if (in_section && !done && is_key(line, line_length, key)) {
             fprintf(file, "%s=%s\r\n", key, value);
             done = 1;
             line += line_length;
