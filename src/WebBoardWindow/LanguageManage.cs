@@ -72,6 +72,7 @@ namespace WebBoardWindow
                     languageJson.Add("VideoFile", "视频文件");
                     languageJson.Add("Uploading", "正在上传");
                     languageJson.Add("UploadSuccess", "上传成功");
+                    languageJson.Add("UploadFailed", "上传失败");
                 }
                 else
                 {
@@ -93,6 +94,7 @@ namespace WebBoardWindow
                     languageJson.Add("VideoFile", "Video File");
                     languageJson.Add("Uploading", "Uploading");
                     languageJson.Add("UploadSuccess", "Upload successfully!");
+                    languageJson.Add("UploadFailed", "Upload failed!");
                 }
             }
             else
@@ -120,6 +122,7 @@ namespace WebBoardWindow
                     languageJson.Add("VideoFile", "视频文件");
                     languageJson.Add("Uploading", "正在上传");
                     languageJson.Add("UploadSuccess", "上传成功");
+                    languageJson.Add("UploadFailed", "上传失败");
                 }
                 else if(languageName.Equals("en-US"))
                 {
@@ -141,6 +144,7 @@ namespace WebBoardWindow
                     languageJson.Add("VideoFile", "Video File");
                     languageJson.Add("Uploading", "Uploading");
                     languageJson.Add("UploadSuccess", "Upload successfully!");
+                    languageJson.Add("UploadFailed", "Upload failed!");
                 }
                 else if (languageName.Equals("ms-MY"))
                 {
@@ -162,6 +166,7 @@ namespace WebBoardWindow
                     languageJson.Add("VideoFile", "Fail Video");
                     languageJson.Add("Uploading", "Memuat Naik");
                     languageJson.Add("UploadSuccess", "Muat naik berjaya!");
+                    languageJson.Add("UploadFailed", "Muat naik gagal!");
                 }
             }
         }

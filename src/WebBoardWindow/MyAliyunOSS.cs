@@ -7,8 +7,8 @@ using System.Threading;
 namespace WebBoardWindow
 {
     /// <summary>
-    /// Uploads one local file at a time to an OSS bucket on a background thread and reports
-    /// progress and the final address to WebBoardForm.
+    /// Uploads each local file to an OSS bucket on its own background thread and reports
+    /// progress and the final address, or the failure, to WebBoardForm.
     /// </summary>
     class MyAliyunOSS
     {
@@ -16,9 +16,6 @@ namespace WebBoardWindow
 
         static string bucketName = "lshaoschool";
         static string bucketUrl;
-
-        static string currKey;
-        static string currFileToUpload;
 
         /// <summary>
         /// Must run before UploadObject, which otherwise does nothing. The security token suggests
@@ -32,32 +29,28 @@ namespace WebBoardWindow
         }
 
         /// <summary>
-        /// Key and file path are kept in shared static fields. A second call before the first
-        /// thread reads them redirects or mixes up the earlier upload.
+        /// Each upload's thread gets its own key and file path, so uploads may overlap.
         /// </summary>
         public static void UploadObject(string key, string fileToUpload)
         {
             if (ossClient == null) return;
 
-            currKey = key;
-            currFileToUpload = fileToUpload;
-
             // A plain foreground thread, so a running upload keeps the process alive until it
             // finishes.
-            Thread thread = new Thread(UploadObjectThread);
+            Thread thread = new Thread(() => UploadObjectThread(key, fileToUpload));
             thread.Start();
         }
 
-        private static void UploadObjectThread()
+        private static void UploadObjectThread(string currKey, string currFileToUpload)
         {
             try
             {
-                // FileMode.Open throws if the file is missing; that error is caught below and only
-                // logged, and no completion is reported.
+                // FileMode.Open throws if the file is missing; that error is caught below, logged
+                // and reported to the form as a failed upload.
                 using (var fs = File.Open(currFileToUpload, FileMode.Open))
                 {
                     var putObjectRequest = new PutObjectRequest(bucketName, currKey, fs);
-                    putObjectRequest.StreamTransferProgress += streamProgressCallback;
+                    putObjectRequest.StreamTransferProgress += (sender, args) => streamProgressCallback(currKey, args);
                     ossClient.PutObject(putObjectRequest);
 
                     WebBoardForm.uploadComplete(currKey, bucketUrl + currKey);
@@ -68,10 +61,12 @@ namespace WebBoardWindow
             {
                 Console.WriteLine("Failed with error code: {0}; Error info: {1}. \nRequestID:{2}\tHostID:{3}",
                     ex.ErrorCode, ex.Message, ex.RequestId, ex.HostId);
+                WebBoardForm.uploadFailed(currKey);
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Failed with error info: {0}", ex.Message);
+                WebBoardForm.uploadFailed(currKey);
             }
         }
 
@@ -79,7 +74,7 @@ namespace WebBoardWindow
         /// Runs on the upload thread, so WebBoardForm.uploadProgress must marshal any UI updates
         /// itself.
         /// </summary>
-        private static void streamProgressCallback(object sender, StreamTransferProgressArgs args)
+        private static void streamProgressCallback(string currKey, StreamTransferProgressArgs args)
         {
             Console.WriteLine("ProgressCallback - TotalBytes:{0}, TransferredBytes:{1}",
                 args.TotalBytes, args.TransferredBytes);

@@ -229,9 +229,13 @@ namespace WebBoardWindow
             Bitmap bmp = new Bitmap(Screen.PrimaryScreen.WorkingArea.Width, Screen.PrimaryScreen.WorkingArea.Height);
             int locationX = Screen.PrimaryScreen.WorkingArea.X;
             int locationY = Screen.PrimaryScreen.WorkingArea.Y;
-            Graphics.FromImage(bmp).CopyFromScreen(locationX, locationY, 0, 0, bmp.Size);
+            using (Graphics graphics = Graphics.FromImage(bmp))
+            {
+                graphics.CopyFromScreen(locationX, locationY, 0, 0, bmp.Size);
+            }
             MemoryStream stream = new MemoryStream();
             bmp.Save(stream, System.Drawing.Imaging.ImageFormat.Jpeg);
+            bmp.Dispose();
             byte[] bytes = new byte[stream.Length];
             stream.Position = 0;
             stream.Read(bytes, 0, (int) stream.Length);
@@ -403,7 +407,7 @@ namespace WebBoardWindow
             }
             else
             {
-                webBoardForm.webCom.GetBrowser().MainFrame.ExecuteJavaScriptAsync("window.alertMessage(intl.get(\"加载中\") " + (trans * 100 / total).ToString() + "%\", 0)");
+                webBoardForm.webCom.GetBrowser().MainFrame.ExecuteJavaScriptAsync("window.alertMessage(intl.get(\"加载中\") + \" " + (trans * 100 / total).ToString() + "%\", 0)");
             }
         }
 
@@ -417,6 +421,18 @@ namespace WebBoardWindow
             {
                 webBoardForm.webCom.GetBrowser().MainFrame.ExecuteJavaScriptAsync("window.alertMessage(\"" + LanguageManage.getValue("UploadSuccess") + "\", 1)");
                 webBoardForm.webCom.GetBrowser().MainFrame.ExecuteJavaScriptAsync("window.uploadScheduleVideoComplete(\"" + url + "\")");
+            }
+        }
+
+        public static void uploadFailed(string key)
+        {
+            if(webBoardForm.InvokeRequired)
+            {
+                webBoardForm.Invoke(new InterfaceStringMethod(uploadFailed), new object[] { key });
+            }
+            else
+            {
+                webBoardForm.webCom.GetBrowser().MainFrame.ExecuteJavaScriptAsync("window.alertMessage(\"" + LanguageManage.getValue("UploadFailed") + "\", 1)");
             }
         }
 
@@ -631,7 +647,10 @@ namespace WebBoardWindow
                         messageForm.showDialog(LanguageManage.getValue("updateMessage"), LanguageManage.getValue("updateButton"), LanguageManage.getValue("updateCancel"));
                         if(messageForm.DialogResult == DialogResult.OK)
                         {
-                            System.Diagnostics.Process.Start(url);
+                            if (isWebAddress(url))
+                            {
+                                System.Diagnostics.Process.Start(url);
+                            }
                             MessageForm messageForm2 = new MessageForm();
                             messageForm2.showDialog(LanguageManage.getValue("updateWindowHint") + "\r\n" + url, LanguageManage.getValue("updateWindowHintButton"));
                             MessageForm messageForm1 = new MessageForm();
@@ -725,8 +744,8 @@ namespace WebBoardWindow
                         Directory.CreateDirectory(folderPath);
                     }
                     using (MemoryStream stream = new MemoryStream(Convert.FromBase64String(base64Str)))
+                    using (Bitmap image = new Bitmap(stream))
                     {
-                        Bitmap image = new Bitmap(stream);
                         image.Save(fileFullPath, System.Drawing.Imaging.ImageFormat.Jpeg);
                     }
                     MessageBox.Show(LanguageManage.getValue("ImageSave") + " " + fileFullPath);
@@ -746,31 +765,36 @@ namespace WebBoardWindow
                     {
                         name = "temp";
                     }
-                    string filePath = ZenvotecCookie.cookiePath + name + "." + suffix;
+                    string filePath = null;
                     try
                     {
+                        // The file stays in the cookie folder, whatever folders the name and suffix hold.
+                        filePath = ZenvotecCookie.cookiePath + Path.GetFileName(name + "." + suffix);
                         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                         HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
-                        Stream st = response.GetResponseStream();
-                        Stream so = new FileStream(filePath, System.IO.FileMode.Create);
-
-                        var all = response.ContentLength;
-                        long current = 0;
-                        byte[] by = new byte[1024];
-                        int osize = st.Read(by, 0, (int)by.Length);
-                        while (osize > 0)
+                        using (Stream st = response.GetResponseStream())
+                        using (Stream so = new FileStream(filePath, System.IO.FileMode.Create))
                         {
-                            current = osize + current;
-                            Application.DoEvents();
-                            so.Write(by, 0, osize);
-                            osize = st.Read(by, 0, (int)by.Length);
+                            var all = response.ContentLength;
+                            long current = 0;
+                            byte[] by = new byte[1024];
+                            int osize = st.Read(by, 0, (int)by.Length);
+                            while (osize > 0)
+                            {
+                                current = osize + current;
+                                Application.DoEvents();
+                                so.Write(by, 0, osize);
+                                osize = st.Read(by, 0, (int)by.Length);
+                            }
+                            so.Close();
+                            st.Close();
                         }
-                        so.Close();
-                        st.Close();
                     }
                     catch (Exception)
                     {
+                        // A failed or cut-off download is not opened.
+                        filePath = null;
                     }
                     if (File.Exists(filePath))
                     {
@@ -786,10 +810,16 @@ namespace WebBoardWindow
                 {
                     webBoardForm.Invoke(new InterfaceStringMethod(openBrowserUrl), new object[] { url});
                 }
-                else
+                else if (isWebAddress(url))
                 {
                     System.Diagnostics.Process.Start(url);
                 }
+            }
+
+            // Only http and https addresses go to the shell, which would start any program or file it is given.
+            private static bool isWebAddress(string url)
+            {
+                return Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
             }
             
             public void openScreenSharing()

@@ -127,6 +127,16 @@ namespace inkWord.Tests
             Application.Idle += handler;
         }
 
+        // Writes a program that leaves its path + ".started" when it is started, and gives its path.
+        public static string Launchable(string name)
+        {
+            string program = Path.Combine(Data, name);
+            File.Delete(program + ".started");
+            File.WriteAllText(program, "#!/bin/sh\ntouch " + program + ".started\n");
+            Process.Start(new ProcessStartInfo("chmod", "+x " + program) { UseShellExecute = false }).WaitForExit();
+            return program;
+        }
+
         private static string FindRoot(string folder)
         {
             return Directory.Exists(Path.Combine(folder, "stubs")) ? folder : FindRoot(Path.GetDirectoryName(folder.TrimEnd('/')));

@@ -89,6 +89,14 @@ namespace inkWord.Tests
                 Shows(form, "compared");
                 Assert.Equal(new[] { LanguageManage.getValue("updateMessage") }, messages);
                 Assert.False(form.IsDisposed);
+
+                string program = Launchable("update");
+                messages = Answer(DialogResult.OK, DialogResult.OK, DialogResult.Cancel);
+                Page(form, "WindowsInterface.compareVersion(22, '" + program + "'); console.log('not a web address')");
+                Shows(form, "not a web address");
+                Assert.Equal(LanguageManage.getValue("updateWindowHint") + "\r\n" + program, messages[1]);
+                System.Threading.Thread.Sleep(500);
+                Assert.False(File.Exists(program + ".started"));
             }
         }
 
@@ -182,6 +190,12 @@ namespace inkWord.Tests
                 Shows(form, "alertMessage(加载中)");
                 Pump(() => File.Exists(saved));
                 Assert.Equal(File.ReadAllText(Path.Combine(Root, "stubs", "page", "download", "notes.txt")), File.ReadAllText(saved));
+
+                File.Delete(saved);
+                File.Delete(Path.Combine(Home, "notes.txt"));
+                Page(form, "WindowsInterface.openDownloadResource('" + Url + "download/notes.txt', 'txt', '../notes')");
+                Pump(() => File.Exists(saved));
+                Assert.False(File.Exists(Path.Combine(Home, "notes.txt")));
             }
         }
 
@@ -206,35 +220,37 @@ namespace inkWord.Tests
         public void UploadsReportProgressAndCompletion()
         {
             string clip = Path.Combine(Data, "clip.mp4");
-            File.WriteAllBytes(clip, Enumerable.Range(0, 20000).Select(i => (byte)i).ToArray());
+            File.WriteAllBytes(clip, Enumerable.Range(0, 1 << 20).Select(i => (byte)i).ToArray());
+            string small = Path.Combine(Data, "small.mp4");
+            File.WriteAllBytes(small, new byte[] { 1, 2, 3 });
             using (WebBoardForm form = StartOnPage())
             {
                 PickFile(clip);
                 Page(form, "WindowsInterface.uploadVideo('video1', 'id', 'secret', 'token', '127.0.0.1:" + Port + "', 'bucket', '" + Url + "bucket/')");
+                Shows(form, "alertMessage(正在上传 1%, 0)");
+
+                // A second upload starts while the first is still running.
+                PickFile(small);
+                Page(form, "WindowsInterface.uploadScheuleVideo('video2')");
+                Shows(form, "uploadScheduleVideoComplete(" + Url + "bucket/video2.mp4)");
                 Shows(form, "uploadScheduleVideoComplete(" + Url + "bucket/video1.mp4)");
                 Assert.Contains("alertMessage(正在上传 40%, 0)", Browser(form).Text);
                 Assert.Contains("alertMessage(上传成功, 1)", Browser(form).Text);
                 Assert.Equal(File.ReadAllBytes(clip), new System.Net.WebClient().DownloadData(Url + "bucket/video1.mp4"));
-
-                PickFile(clip);
-                Page(form, "WindowsInterface.uploadScheuleVideo('video2')");
-                Shows(form, "uploadScheduleVideoComplete(" + Url + "bucket/video2.mp4)");
-                Assert.Equal(File.ReadAllBytes(clip), File.ReadAllBytes(Path.Combine(Data, "bucket", "video2.mp4")));
+                Assert.Equal(File.ReadAllBytes(small), File.ReadAllBytes(Path.Combine(Data, "bucket", "video2.mp4")));
             }
         }
 
         [Fact]
-        public void UploadToAStoppedServerNeverCompletes()
+        public void UploadToAStoppedServerReportsTheFailure()
         {
             string clip = Path.Combine(Data, "clip.mp4");
             File.WriteAllBytes(clip, new byte[10]);
             using (WebBoardForm form = StartOnPage())
             {
                 PickFile(clip);
-                Page(form, "WindowsInterface.uploadVideo('lost', 'id', 'secret', 'token', '127.0.0.1:1', 'bucket', '" + Url + "bucket/'); console.log('asked')");
-                Shows(form, "asked");
-                DateTime end = DateTime.Now.AddSeconds(2);
-                Pump(() => DateTime.Now > end);
+                Page(form, "WindowsInterface.uploadVideo('lost', 'id', 'secret', 'token', '127.0.0.1:1', 'bucket', '" + Url + "bucket/')");
+                Shows(form, "alertMessage(上传失败, 1)");
                 Assert.DoesNotContain("uploadScheduleVideoComplete", Browser(form).Text);
             }
         }

@@ -116,5 +116,18 @@ namespace inkWord.Tests
                 Assert.Empty(messages);
             }
         }
+
+        [Fact]
+        public void OnlyWebAddressesAreOpened()
+        {
+            using (WebBoardForm form = StartOnPage())
+            {
+                string program = Launchable("browser");
+                Page(form, "WindowsInterface.openBrowserUrl('" + program + "'); console.log('not a web address')");
+                Shows(form, "not a web address");
+                System.Threading.Thread.Sleep(500);
+                Assert.False(File.Exists(program + ".started"));
+            }
+        }
     }
 }
