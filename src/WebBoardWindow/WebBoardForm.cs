@@ -787,8 +787,6 @@ namespace WebBoardWindow
                                 so.Write(by, 0, osize);
                                 osize = st.Read(by, 0, (int)by.Length);
                             }
-                            so.Close();
-                            st.Close();
                         }
                     }
                     catch (Exception)
