@@ -244,7 +244,7 @@ namespace WebBoardWindow
             webCom.GetBrowser().MainFrame.ExecuteJavaScriptAsync("window.insertScreenImage(\"" + base64String + "\");");
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void WebBoardForm_Load(object sender, EventArgs e)
         {
             // 判断界面参数，为空即默认界面
             if (string.IsNullOrEmpty(schoolUrl))
@@ -584,7 +584,7 @@ namespace WebBoardWindow
             this.Text = "bravivia";
             this.WindowState = System.Windows.Forms.FormWindowState.Maximized;
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.WebBoardForm_FormClosing);
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.WebBoardForm_Load);
             this.ResumeLayout(false);
         }
 
