@@ -651,11 +651,11 @@ namespace WebBoardWindow
                             {
                                 System.Diagnostics.Process.Start(url);
                             }
-                            MessageForm messageForm2 = new MessageForm();
-                            messageForm2.showDialog(LanguageManage.getValue("updateWindowHint") + "\r\n" + url, LanguageManage.getValue("updateWindowHintButton"));
-                            MessageForm messageForm1 = new MessageForm();
-                            messageForm1.showDialog(LanguageManage.getValue("updateWindowCompleteHint"), LanguageManage.getValue("updateWindowCompleteButton"), LanguageManage.getValue("updateCancel"));
-                            if(messageForm1.DialogResult == DialogResult.OK)
+                            MessageForm updateHintForm = new MessageForm();
+                            updateHintForm.showDialog(LanguageManage.getValue("updateWindowHint") + "\r\n" + url, LanguageManage.getValue("updateWindowHintButton"));
+                            MessageForm updateCompleteForm = new MessageForm();
+                            updateCompleteForm.showDialog(LanguageManage.getValue("updateWindowCompleteHint"), LanguageManage.getValue("updateWindowCompleteButton"), LanguageManage.getValue("updateCancel"));
+                            if(updateCompleteForm.DialogResult == DialogResult.OK)
                             {
                                 fsTools = null;
                                 webBoardForm.Close();
