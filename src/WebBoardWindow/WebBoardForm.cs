@@ -773,19 +773,19 @@ namespace WebBoardWindow
                         HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
                         HttpWebResponse response = (HttpWebResponse)request.GetResponse();
 
-                        using (Stream st = response.GetResponseStream())
-                        using (Stream so = new FileStream(filePath, System.IO.FileMode.Create))
+                        using (Stream responseStream = response.GetResponseStream())
+                        using (Stream fileStream = new FileStream(filePath, System.IO.FileMode.Create))
                         {
                             var all = response.ContentLength;
                             long current = 0;
-                            byte[] by = new byte[1024];
-                            int osize = st.Read(by, 0, (int)by.Length);
-                            while (osize > 0)
+                            byte[] buffer = new byte[1024];
+                            int readSize = responseStream.Read(buffer, 0, buffer.Length);
+                            while (readSize > 0)
                             {
-                                current = osize + current;
+                                current = readSize + current;
                                 Application.DoEvents();
-                                so.Write(by, 0, osize);
-                                osize = st.Read(by, 0, (int)by.Length);
+                                fileStream.Write(buffer, 0, readSize);
+                                readSize = responseStream.Read(buffer, 0, buffer.Length);
                             }
                         }
                     }
