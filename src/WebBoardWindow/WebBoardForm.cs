@@ -441,7 +441,7 @@ namespace WebBoardWindow
             get
             {
                 CreateParams parms = base.CreateParams;
-                parms.Style |= (int)(0x00020000);
+                parms.Style |= 0x00020000; // WS_MINIMIZEBOX
                 return parms;
             }
         }
