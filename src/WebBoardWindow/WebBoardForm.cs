@@ -459,11 +459,11 @@ namespace WebBoardWindow
 
         private void textBox_input_KeyPress(object sender, KeyPressEventArgs e)
         {
-            if (e.KeyChar == 8)
+            if (e.KeyChar == (char)Keys.Back)
             {
                 webCom.GetBrowser().MainFrame.ExecuteJavaScriptAsync("if(window.backSpaceInputText){window.backSpaceInputText();}");
             }
-            else if (e.KeyChar == 13)
+            else if (e.KeyChar == (char)Keys.Enter)
             {
                 webCom.GetBrowser().MainFrame.ExecuteJavaScriptAsync("if(window.enterInputText){window.enterInputText();}");
             }
