@@ -735,9 +735,7 @@ namespace WebBoardWindow
                 else
                 {
                     string folderPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "webboard");
-                    DateTime nowTime = DateTime.Now;
-                    string dt = nowTime.ToString("yyyy-MM-dd HH.mm.ss");
-                    string filename = "screenshot_" + dt + ".jpg";
+                    string filename = "screenshot_" + DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss") + ".jpg";
                     string fileFullPath = Path.Combine(folderPath, filename);
                     if (!Directory.Exists(folderPath))
                     {
