@@ -41,32 +41,32 @@ namespace WebBoardWindow
             thread.Start();
         }
 
-        private static void UploadObjectThread(string currKey, string currFileToUpload)
+        private static void UploadObjectThread(string key, string fileToUpload)
         {
             try
             {
                 // FileMode.Open throws if the file is missing; that error is caught below, logged
                 // and reported to the form as a failed upload.
-                using (var fs = File.Open(currFileToUpload, FileMode.Open))
+                using (var fs = File.Open(fileToUpload, FileMode.Open))
                 {
-                    var putObjectRequest = new PutObjectRequest(bucketName, currKey, fs);
-                    putObjectRequest.StreamTransferProgress += (sender, args) => streamProgressCallback(currKey, args);
+                    var putObjectRequest = new PutObjectRequest(bucketName, key, fs);
+                    putObjectRequest.StreamTransferProgress += (sender, args) => streamProgressCallback(key, args);
                     ossClient.PutObject(putObjectRequest);
 
-                    WebBoardForm.uploadComplete(currKey, bucketUrl + currKey);
+                    WebBoardForm.uploadComplete(key, bucketUrl + key);
                 }
-                Console.WriteLine("Put object:{0} succeeded", currKey);
+                Console.WriteLine("Put object:{0} succeeded", key);
             }
             catch (OssException ex)
             {
                 Console.WriteLine("Failed with error code: {0}; Error info: {1}. \nRequestID:{2}\tHostID:{3}",
                     ex.ErrorCode, ex.Message, ex.RequestId, ex.HostId);
-                WebBoardForm.uploadFailed(currKey);
+                WebBoardForm.uploadFailed(key);
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Failed with error info: {0}", ex.Message);
-                WebBoardForm.uploadFailed(currKey);
+                WebBoardForm.uploadFailed(key);
             }
         }
 
@@ -74,12 +74,12 @@ namespace WebBoardWindow
         /// Runs on the upload thread, so WebBoardForm.uploadProgress must marshal any UI updates
         /// itself.
         /// </summary>
-        private static void streamProgressCallback(string currKey, StreamTransferProgressArgs args)
+        private static void streamProgressCallback(string key, StreamTransferProgressArgs args)
         {
             Console.WriteLine("ProgressCallback - TotalBytes:{0}, TransferredBytes:{1}",
                 args.TotalBytes, args.TransferredBytes);
 
-            WebBoardForm.uploadProgress(currKey, args.TransferredBytes, args.TotalBytes);
+            WebBoardForm.uploadProgress(key, args.TransferredBytes, args.TotalBytes);
         }
     }
 }
